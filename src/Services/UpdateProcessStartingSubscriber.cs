@@ -1,0 +1,44 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.Hosting;
+
+namespace Nefarius.ViGEm.Runtime.Updater.Services;
+
+/// <summary>
+/// Background service that manages client connection to SignalR server.
+/// </summary>
+internal sealed class UpdateProcessStartingSubscriber : BackgroundService
+{
+    private readonly UpdateNotificationListener _listener;
+    private HubConnection _hubConnection;
+
+    public UpdateProcessStartingSubscriber(UpdateNotificationListener listener)
+    {
+        _listener = listener;
+    }
+
+    /// <summary>
+    /// Background task that automatically reconnects in case of failures.
+    /// </summary>
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        // Built here rather than in the constructor so nothing connects before the host starts.
+        _hubConnection = new HubConnectionBuilder()
+            .WithUrl("ws://localhost:16368/ipc")
+            .WithAutomaticReconnect()
+            .Build();
+
+        // Handler is attached before StartAsync so no message arriving right after connecting is
+        // missed.
+        _hubConnection
+            .On<ViGEmRuntimeUpdateProcessStartingMessage>("ViGEmRuntimeUpdateProcessStarting", message =>
+            {
+                _listener.InvokeUpdateStarting(message);
+            });
+
+        // Automatic reconnect only covers drops after a successful start; if this first start
+        // fails, no retry follows.
+        await _hubConnection.StartAsync(stoppingToken);
+    }
+}
