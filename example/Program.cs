@@ -1,7 +1,11 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using Nefarius.ViGEm.Runtime.Updater;
 
-var listener = UpdateNotificationListener.Instance;
+var listener = args.Contains("--di")
+    ? new ServiceCollection().AddUpdateNotificationListener().BuildServiceProvider()
+        .GetRequiredService<UpdateNotificationListener>()
+    : UpdateNotificationListener.Instance;
 listener.UpdateStarting += message =>
     Console.WriteLine($"Update to {message.SetupVersion} starts in {message.StartDelay.TotalSeconds} s");
 

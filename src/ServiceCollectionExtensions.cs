@@ -18,7 +18,7 @@ public static class ServiceCollectionExtensions
         // TryAdd keeps an earlier registration, so calling this twice or after a custom
         // registration never adds a second listener; the container builds its own instance,
         // separate from Instance.
-        collection.TryAddSingleton<UpdateNotificationListener>();
+        collection.TryAddSingleton(_ => new UpdateNotificationListener());
             
         return collection;
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Nefarius.ViGEm.Runtime.Updater;
 using Updater;
 using Xunit;
@@ -10,6 +11,7 @@ namespace Tests;
 
 /// <summary>
 /// Each test starts the updater's stand-in on port 16368; tests of one class never run in parallel.
+/// Instance can be started once per process, so only the first test uses it.
 /// </summary>
 public sealed class UpdateNotificationListenerTests
 {
@@ -18,27 +20,54 @@ public sealed class UpdateNotificationListenerTests
     [Fact]
     public async Task Instance_RaisesUpdateStartingWithTheSentValues()
     {
-        await using var updater = new UpdaterServer();
-        await updater.StartAsync();
+        await using var updater = await StartUpdaterAsync();
         var listener = UpdateNotificationListener.Instance;
+        var received = await ListenAsync(updater, listener);
+
+        await updater.SendAsync(new Version(1, 22, 0), TimeSpan.FromSeconds(5));
+        await updater.SendAsync(new Version(2, 0, 1), TimeSpan.FromSeconds(0.5));
+
+        AssertNext(received, new Version(1, 22, 0), TimeSpan.FromSeconds(5));
+        AssertNext(received, new Version(2, 0, 1), TimeSpan.FromSeconds(0.5));
+        await listener.StopAsync();
+    }
+
+    [Fact]
+    public async Task AddUpdateNotificationListener_RegistersOneWorkingListener()
+    {
+        var services = new ServiceCollection().AddUpdateNotificationListener().AddUpdateNotificationListener();
+        Assert.Single(services);
+        await using var updater = await StartUpdaterAsync();
+        var listener = services.BuildServiceProvider().GetRequiredService<UpdateNotificationListener>();
+        var received = await ListenAsync(updater, listener);
+
+        await updater.SendAsync(new Version(3, 1), TimeSpan.FromSeconds(2));
+
+        AssertNext(received, new Version(3, 1), TimeSpan.FromSeconds(2));
+        await listener.StopAsync();
+    }
+
+    private static async Task<UpdaterServer> StartUpdaterAsync()
+    {
+        var updater = new UpdaterServer();
+        await updater.StartAsync();
+        return updater;
+    }
+
+    private static async Task<BlockingCollection<ViGEmRuntimeUpdateProcessStartingMessage>> ListenAsync(
+        UpdaterServer updater, UpdateNotificationListener listener)
+    {
         var received = new BlockingCollection<ViGEmRuntimeUpdateProcessStartingMessage>();
         listener.UpdateStarting += received.Add;
         await listener.StartAsync();
-        try
-        {
-            Assert.True(SpinWait.SpinUntil(() => updater.Listeners == 1, Timeout));
-            await updater.SendAsync(new Version(1, 22, 0), TimeSpan.FromSeconds(5));
-            await updater.SendAsync(new Version(2, 0, 1), TimeSpan.FromSeconds(0.5));
+        Assert.True(SpinWait.SpinUntil(() => updater.Listeners == 1, Timeout));
+        return received;
+    }
 
-            Assert.True(received.TryTake(out var first, Timeout));
-            Assert.Equal((new Version(1, 22, 0), TimeSpan.FromSeconds(5)), (first.SetupVersion, first.StartDelay));
-            Assert.True(received.TryTake(out var second, Timeout));
-            Assert.Equal((new Version(2, 0, 1), TimeSpan.FromSeconds(0.5)), (second.SetupVersion, second.StartDelay));
-        }
-        finally
-        {
-            listener.UpdateStarting -= received.Add;
-            await listener.StopAsync();
-        }
+    private static void AssertNext(
+        BlockingCollection<ViGEmRuntimeUpdateProcessStartingMessage> received, Version version, TimeSpan delay)
+    {
+        Assert.True(received.TryTake(out var message, Timeout));
+        Assert.Equal((version, delay), (message.SetupVersion, message.StartDelay));
     }
 }
