@@ -33,6 +33,32 @@ public sealed class UpdateNotificationListenerTests
     }
 
     [Fact]
+    public async Task StopAsync_DisconnectsAndRaisesNothingMore()
+    {
+        await using var updater = await StartUpdaterAsync();
+        var listener = new ServiceCollection().AddUpdateNotificationListener().BuildServiceProvider()
+            .GetRequiredService<UpdateNotificationListener>();
+        var received = await ListenAsync(updater, listener);
+        await updater.SendAsync(new Version(1, 0), TimeSpan.Zero);
+        AssertNext(received, new Version(1, 0), TimeSpan.Zero);
+
+        await listener.StopAsync();
+
+        Assert.True(SpinWait.SpinUntil(() => updater.Listeners == 0, Timeout));
+        await updater.SendAsync(new Version(2, 0), TimeSpan.Zero);
+        Assert.False(received.TryTake(out _, TimeSpan.FromSeconds(1)));
+    }
+
+    [Fact]
+    public async Task StopAsync_RightAfterStartAsync_NeitherThrowsNorHangs()
+    {
+        var listener = new ServiceCollection().AddUpdateNotificationListener().BuildServiceProvider()
+            .GetRequiredService<UpdateNotificationListener>();
+        await listener.StartAsync();
+        await listener.StopAsync().WaitAsync(Timeout);
+    }
+
+    [Fact]
     public async Task AddUpdateNotificationListener_RegistersOneWorkingListener()
     {
         var services = new ServiceCollection().AddUpdateNotificationListener().AddUpdateNotificationListener();

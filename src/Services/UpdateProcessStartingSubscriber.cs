@@ -41,4 +41,17 @@ internal sealed class UpdateProcessStartingSubscriber : BackgroundService
         // fails, no retry follows.
         await _hubConnection.StartAsync(stoppingToken);
     }
+
+    /// <summary>
+    /// Stops the connection when the host stops, after the start has been cancelled; there is none
+    /// when the host stops before ExecuteAsync has run.
+    /// </summary>
+    public override async Task StopAsync(CancellationToken cancellationToken)
+    {
+        await base.StopAsync(cancellationToken);
+        if (_hubConnection != null)
+        {
+            await _hubConnection.StopAsync(cancellationToken);
+        }
+    }
 }
