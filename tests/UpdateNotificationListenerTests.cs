@@ -11,7 +11,7 @@ namespace Tests;
 
 /// <summary>
 /// Each test starts the updater's stand-in on port 16368; tests of one class never run in parallel.
-/// Instance can be started once per process, so only the first test uses it.
+/// Instance can be started only once per process, so only one test uses it.
 /// </summary>
 public sealed class UpdateNotificationListenerTests
 {
