@@ -59,6 +59,19 @@ public sealed class UpdateNotificationListenerTests
     }
 
     [Fact]
+    public async Task StartAsync_BeforeTheUpdaterRuns_ConnectsOnceItDoes()
+    {
+        var listener = new ServiceCollection().AddUpdateNotificationListener().BuildServiceProvider()
+            .GetRequiredService<UpdateNotificationListener>();
+        await listener.StartAsync();
+        await Task.Delay(TimeSpan.FromSeconds(1));
+        await using var updater = await StartUpdaterAsync();
+
+        Assert.True(SpinWait.SpinUntil(() => updater.Listeners == 1, Timeout));
+        await listener.StopAsync();
+    }
+
+    [Fact]
     public async Task AddUpdateNotificationListener_RegistersOneWorkingListener()
     {
         var services = new ServiceCollection().AddUpdateNotificationListener().AddUpdateNotificationListener();

@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -37,9 +38,20 @@ internal sealed class UpdateProcessStartingSubscriber : BackgroundService
                 _listener.InvokeUpdateStarting(message);
             });
 
-        // Automatic reconnect only covers drops after a successful start; if this first start
-        // fails, no retry follows.
-        await _hubConnection.StartAsync(stoppingToken);
+        // Automatic reconnect only covers drops after a successful start, so the first start is
+        // retried until the updater answers or the host stops.
+        while (true)
+        {
+            try
+            {
+                await _hubConnection.StartAsync(stoppingToken);
+                return;
+            }
+            catch (Exception) when (!stoppingToken.IsCancellationRequested)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(2), stoppingToken);
+            }
+        }
     }
 
     /// <summary>

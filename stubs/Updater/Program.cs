@@ -1,5 +1,5 @@
-// Stand-in for the ViGEm Runtime Updater, whose program is not to be had here: each line typed as
-// "<version> <delay in seconds>" is sent to every connected listener.
+// Stand-in for the ViGEm Runtime Updater: sends each "<version> <delay in seconds>" typed to every
+// listener.
 using System.Globalization;
 using Updater;
 
@@ -14,9 +14,5 @@ while (Console.ReadLine() is { } line)
     {
         await server.SendAsync(version, TimeSpan.FromSeconds(seconds));
         Console.WriteLine($"Sent {version}, starting in {seconds} s");
-    }
-    else
-    {
-        Console.WriteLine($"Skipped \"{line}\": not \"<version> <delay in seconds>\"");
     }
 }

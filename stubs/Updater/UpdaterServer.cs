@@ -1,5 +1,5 @@
-// Stand-in for the ViGEm Runtime Updater, whose program is not to be had here: a SignalR hub at
-// /ipc on http://localhost:16368 that sends "ViGEmRuntimeUpdateProcessStarting" to its listeners.
+// Stand-in for the ViGEm Runtime Updater, which is not to be had here: a SignalR hub at
+// http://localhost:16368/ipc.
 using Microsoft.AspNetCore.SignalR;
 
 namespace Updater;
