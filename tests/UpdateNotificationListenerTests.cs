@@ -36,8 +36,7 @@ public sealed class UpdateNotificationListenerTests
     public async Task StopAsync_DisconnectsAndRaisesNothingMore()
     {
         await using var updater = await StartUpdaterAsync();
-        var listener = new ServiceCollection().AddUpdateNotificationListener().BuildServiceProvider()
-            .GetRequiredService<UpdateNotificationListener>();
+        var listener = NewContainerListener();
         var received = await ListenAsync(updater, listener);
         await updater.SendAsync(new Version(1, 0), TimeSpan.Zero);
         AssertNext(received, new Version(1, 0), TimeSpan.Zero);
@@ -52,8 +51,7 @@ public sealed class UpdateNotificationListenerTests
     [Fact]
     public async Task StopAsync_RightAfterStartAsync_NeitherThrowsNorHangs()
     {
-        var listener = new ServiceCollection().AddUpdateNotificationListener().BuildServiceProvider()
-            .GetRequiredService<UpdateNotificationListener>();
+        var listener = NewContainerListener();
         await listener.StartAsync();
         await listener.StopAsync().WaitAsync(Timeout);
     }
@@ -61,8 +59,7 @@ public sealed class UpdateNotificationListenerTests
     [Fact]
     public async Task StartAsync_BeforeTheUpdaterRuns_ConnectsOnceItDoes()
     {
-        var listener = new ServiceCollection().AddUpdateNotificationListener().BuildServiceProvider()
-            .GetRequiredService<UpdateNotificationListener>();
+        var listener = NewContainerListener();
         await listener.StartAsync();
         await Task.Delay(TimeSpan.FromSeconds(1));
         await using var updater = await StartUpdaterAsync();
@@ -85,6 +82,10 @@ public sealed class UpdateNotificationListenerTests
         AssertNext(received, new Version(3, 1), TimeSpan.FromSeconds(2));
         await listener.StopAsync();
     }
+
+    private static UpdateNotificationListener NewContainerListener() =>
+        new ServiceCollection().AddUpdateNotificationListener().BuildServiceProvider()
+            .GetRequiredService<UpdateNotificationListener>();
 
     private static async Task<UpdaterServer> StartUpdaterAsync()
     {
